@@ -52,6 +52,7 @@ namespace MelmeLix
                 // Turns off external entity and DTD resolution while parsing the server reply.
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
+                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root==null)
@@ -107,6 +108,7 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
+                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)
@@ -167,6 +169,7 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
+                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)
@@ -217,6 +220,7 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
+                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)

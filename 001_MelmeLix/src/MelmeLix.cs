@@ -265,7 +265,7 @@ namespace MelmeLix
             // append below throws.
             if (File.Exists(manifestFile))
             {
-                xmlDoc.Load(manifestFile);
+                xmlDoc.LoadXml(File.ReadAllText(manifestFile));
                 ridsNode = xmlDoc.SelectSingleNode("rids");
             }
             else

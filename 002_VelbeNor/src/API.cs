@@ -76,6 +76,7 @@ namespace VelbeNor
                 // the reply.
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
+                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -145,6 +146,7 @@ namespace VelbeNor
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(reader.ReadToEnd());
+            httpresponse.Close();
 
             XmlNode nodeAVS = doc.SelectSingleNode("AVS");
             if (nodeAVS == null)
@@ -212,6 +214,7 @@ namespace VelbeNor
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(reader.ReadToEnd());
+            httpresponse.Close();
 
             XmlNode nodeAVS = doc.SelectSingleNode("AVS");
             if (nodeAVS == null)
@@ -291,6 +294,7 @@ namespace VelbeNor
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(reader.ReadToEnd());
+            httpresponse.Close();
 
             XmlNode nodeAVS = doc.SelectSingleNode("AVS");
             if (nodeAVS == null)
@@ -360,6 +364,7 @@ namespace VelbeNor
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(reader.ReadToEnd());
+            httpresponse.Close();
 
             XmlNode nodeAVS = doc.SelectSingleNode("AVS");
             if (nodeAVS == null)
@@ -420,6 +425,7 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
+                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -496,6 +502,7 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
+                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -558,6 +565,7 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
+                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -617,6 +625,7 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
+                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
