@@ -198,6 +198,9 @@ namespace VelbeNor
 
         public void RedeemMemory()
         {
+            m_videoData = null;
+            m_snapshotData = null;
+            m_previewData = null;
         }
 
         public void ResetIsNew()
