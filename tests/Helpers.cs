@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -128,6 +129,15 @@ namespace Tests
     {
         public DialogResult Answer = DialogResult.No;
         public string LastMessage;
+        readonly List<KeyValuePair<Type, Action<Form>>> m_handlers = new List<KeyValuePair<Type, Action<Form>>>();
+
+        /// <summary>
+        /// Runs the action once on the next form of that type that shows, such as a modal dialog.
+        /// </summary>
+        public void OnForm<T>(Action<T> action) where T : Form
+        {
+            m_handlers.Add(new KeyValuePair<Type, Action<Form>>(typeof(T), f => action((T)f)));
+        }
 
         public static void Run(Action<Gui> body)
         {
@@ -139,6 +149,10 @@ namespace Tests
                 answerer.Interval = 100;
                 answerer.Tick += (s, e) => gui.AnswerMessageBoxes();
                 answerer.Start();
+                System.Windows.Forms.Timer handler = new System.Windows.Forms.Timer();
+                handler.Interval = 100;
+                handler.Tick += (s, e) => gui.RunHandlers();
+                handler.Start();
                 try
                 {
                     body(gui);
@@ -148,6 +162,7 @@ namespace Tests
                     failure = ex;
                 }
                 answerer.Stop();
+                handler.Stop();
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     form.Dispose();
             });
@@ -158,13 +173,29 @@ namespace Tests
                 throw new Exception(failure.Message, failure);
         }
 
+        void RunHandlers()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                int index = m_handlers.FindIndex(h => h.Key == form.GetType());
+                if (index >= 0 && form.Visible)
+                {
+                    Action<Form> action = m_handlers[index].Value;
+                    m_handlers.RemoveAt(index);
+                    action(form);
+                }
+            }
+        }
+
         void AnswerMessageBoxes()
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (form.GetType().Name == "MessageBoxForm" && form.Visible)
                 {
-                    LastMessage = string.Join(" ", form.Controls.Cast<Control>().Select(c => c.Text)) + " " + form.Text;
+                    // Mono's message box draws its text: it is one of the form's string fields.
+                    LastMessage = string.Join(" ", form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(form)));
                     form.DialogResult = Answer;
                 }
             }
