@@ -35,6 +35,7 @@ namespace Tests
 
         public void Dispose()
         {
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\MelmeLix", false);
             Directory.Delete(m_folder, true);
         }
 

@@ -184,7 +184,7 @@ namespace VelbeNor
             // 
             this.labelAppDataFolder.Location = new System.Drawing.Point(12, 212);
             this.labelAppDataFolder.Name = "labelAppDataFolder";
-            this.labelAppDataFolder.Size = new System.Drawing.Size(100, 20);
+            this.labelAppDataFolder.Size = new System.Drawing.Size(108, 20);
             this.labelAppDataFolder.Text = Properties.strings.frmSettingsAppDataFolder;
             // 
             // textBoxAppDataFolder
@@ -205,7 +205,7 @@ namespace VelbeNor
             // 
             this.labelLocale.Location = new System.Drawing.Point(12, 242);
             this.labelLocale.Name = "labelLocale";
-            this.labelLocale.Size = new System.Drawing.Size(100, 20);
+            this.labelLocale.Size = new System.Drawing.Size(108, 20);
             this.labelLocale.Text = Properties.strings.frmSettingsLocale;
             // 
             // comboBoxLocale: the index is the Locale value that Program.Main applies.
