@@ -190,13 +190,16 @@ namespace Tests
                 Tick(form);
                 ListViewItem row = Rids(form).Items.Cast<ListViewItem>().Single(i => ((PatrolRid)i.Tag).IdTvccRid == 105);
                 row.Selected = true;
+                gui.WaitFor(() => row.ImageIndex > 1);
+                PatrolRid rid = (PatrolRid)row.Tag;
+                rid.SetSnapshotData(Convert.ToBase64String(new byte[] { 1 }));
                 Private.Call(form, "listViewRids_DoubleClick", null, EventArgs.Empty);
 
-                PatrolRid rid = (PatrolRid)row.Tag;
                 Assert.Equal("blank clip\n", File.ReadAllText(VelbeNor.Program.AppDataPath + "\\" + rid.FileName));
                 Assert.False(rid.IsNew());
                 Assert.Equal(System.Drawing.Color.White, row.BackColor);
                 Assert.Null(rid.VideoData);
+                Assert.Null(rid.SnapshotData);
             });
         }
 
