@@ -103,13 +103,7 @@ namespace Tests
 
         public static object Call(object target, string method, params object[] args)
         {
-            Type type = target.GetType();
-            MethodInfo info = null;
-            while (info == null)
-            {
-                info = type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                type = type.BaseType;
-            }
+            MethodInfo info = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
             try
             {
                 return info.Invoke(target, args);
