@@ -82,6 +82,24 @@ namespace Tests
             });
         }
 
+        [Fact]
+        public void ACustomerListErrorIsShownAndRetriedAtTheNextTick()
+        {
+            StandIn.Edit(data => data.Element("customers").Elements().First().Attribute("description").Remove());
+            Gui.Run(gui =>
+            {
+                frmMain form = Open(gui);
+                Assert.Contains("500", Status(form));
+                Assert.Equal(0, Customers(form).Items.Count);
+
+                StandIn.Reset(m_machineKey);
+                Tick(form);
+                Assert.Contains("Centrale Nord", Status(form));
+                Assert.Equal(3, Customers(form).Items.Count);
+                Assert.Equal(3, Private.Get<List<PatrolCustomer>>(form, "m_customers").Count);
+            });
+        }
+
         static frmMain OpenLoaded(Gui gui)
         {
             frmMain form = Open(gui);
