@@ -40,12 +40,20 @@ namespace VelbeNor
             checkBoxEnablePlaySound.Checked = settings.EnablePlaySound;
             checkBoxEnablePopup.Checked = settings.EnablePopup;
             checkBoxEnablePopupLimit.Checked = settings.EnablePopupLimit;
-            numericUpDownPopupLimit.Value = Math.Max(numericUpDownPopupLimit.Minimum, Math.Min(numericUpDownPopupLimit.Maximum, settings.PopupLimit));
+            setWithinRange(numericUpDownPopupLimit, settings.PopupLimit);
             checkBoxEnablePopupTimeLimit.Checked = settings.EnablePopupTimeLimit;
-            numericUpDownPopupTimeLimit.Value = Math.Max(numericUpDownPopupTimeLimit.Minimum, Math.Min(numericUpDownPopupTimeLimit.Maximum, settings.PopupTimeLimit));
-            numericUpDownDayLimit.Value = Math.Max(numericUpDownDayLimit.Minimum, Math.Min(numericUpDownDayLimit.Maximum, settings.DayLimit));
+            setWithinRange(numericUpDownPopupTimeLimit, settings.PopupTimeLimit);
+            setWithinRange(numericUpDownDayLimit, settings.DayLimit);
             textBoxAppDataFolder.Text = settings.AppDataFolder;
             comboBoxLocale.SelectedIndex = settings.Locale >= 0 && settings.Locale < comboBoxLocale.Items.Count ? settings.Locale : 0;
+        }
+
+        /// <summary>
+        /// A stored value outside the control's range would make it throw; it shows the nearest bound.
+        /// </summary>
+        private static void setWithinRange(NumericUpDown control, int value)
+        {
+            control.Value = Math.Max(control.Minimum, Math.Min(control.Maximum, value));
         }
 
         private void buttonBrowse_Click(object sender, EventArgs e)
