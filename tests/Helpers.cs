@@ -143,6 +143,8 @@ namespace Tests
                 answerer.Interval = 100;
                 answerer.Tick += (s, e) => gui.AnswerMessageBoxes();
                 answerer.Start();
+                // A second timer, because a handler may open a message box whose modal loop needs
+                // the first one to answer it.
                 System.Windows.Forms.Timer handler = new System.Windows.Forms.Timer();
                 handler.Interval = 100;
                 handler.Tick += (s, e) => gui.RunHandlers();
