@@ -128,20 +128,38 @@ namespace Tests
         [Fact]
         public void DownloadsSnapshotVideoAndPreviewAndAddsTheManifestEntry()
         {
+            // An afternoon event's names carry the 24-hour clock.
+            StandIn.AddEvents(StandIn.Event(106, "C2", new DateTimeOffset(new DateTime(2026, 12, 14, 15, 30, 0, DateTimeKind.Local)).ToUnixTimeSeconds()));
             Service service = Start();
             Tick(service);
             Tick(service);
 
-            string prefix = new DateTime(1970, 1, 1).AddSeconds(1765700000).ToLocalTime().ToString("yyyyMMddhhmm") + "_C1_101";
+            string prefix = Stamp(1765700000) + "_C1_101";
             Assert.Equal(File.ReadAllBytes("/tmp/alarmserver/media/blank.jpg"), File.ReadAllBytes(DataFile(prefix + "_snapshot.jpg")));
             Assert.Equal("blank clip\n", File.ReadAllText(DataFile(prefix + "_video.mp4")));
             Assert.Equal("blank preview\n", File.ReadAllText(DataFile(prefix + "_preview.mp4")));
-            XElement manifest = XElement.Load(File.OpenRead(DataFile("manifest.xml")));
-            Assert.Equal(new[] { "101", "102", "103" }, manifest.Elements("rid").Select(r => (string)r.Attribute("id")));
+            Assert.True(File.Exists(DataFile("202612141530_C2_106_snapshot.jpg")));
+            XElement manifest = XElement.Parse(File.ReadAllText(DataFile("manifest.xml")));
+            Assert.Equal(new[] { "101", "102", "103", "106" }, manifest.Elements("rid").Select(r => (string)r.Attribute("id")));
             Assert.Equal("Banca Centro", (string)manifest.Elements("rid").First().Attribute("description"));
 
             // 103 has no video, so it stays queued and is asked for again.
             Assert.Equal(new[] { 103 }, Private.Get<List<MelmeLix.PatrolRid>>(service, "m_rids").Select(r => r.IdTvccRid));
+
+            // A manifest without its root fails the pass that appends to it; once it is mended,
+            // the next pass goes on.
+            File.WriteAllText(DataFile("manifest.xml"), "<other/>");
+            long now = StandIn.Now;
+            StandIn.AddEvents(StandIn.Event(107, "C1", now));
+            Assert.ThrowsAny<Exception>(() => Tick(service));
+            File.Delete(DataFile("manifest.xml"));
+            Tick(service);
+            Assert.Equal("blank clip\n", File.ReadAllText(DataFile(Stamp(now) + "_C1_107_video.mp4")));
+        }
+
+        static string Stamp(long timet)
+        {
+            return new DateTime(1970, 1, 1).AddSeconds(timet).ToLocalTime().ToString("yyyyMMddHHmm");
         }
 
         [Fact]

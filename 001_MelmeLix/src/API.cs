@@ -28,6 +28,7 @@ namespace MelmeLix
         /// </summary>
         public bool checkin(string machinekey, ref string idvigilance, ref string name)
         {
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_serverUrl + "patrol_checkin");
@@ -42,7 +43,7 @@ namespace MelmeLix
                 stream.Write(data, 0, data.Length);
                 stream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -52,7 +53,6 @@ namespace MelmeLix
                 // Turns off external entity and DTD resolution while parsing the server reply.
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
-                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root==null)
@@ -78,6 +78,11 @@ namespace MelmeLix
             {
                 return false;
             }
+            finally
+            {
+                if (response != null)
+                    response.Close();
+            }
         }
 
         /// <summary>
@@ -86,6 +91,7 @@ namespace MelmeLix
         /// </summary>
         public bool getPatrolUpdate(string idvigilance,List<PatrolRid>list,ref int lastIdTvccRid)
         {
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_serverUrl + "patrol_update");
@@ -99,7 +105,7 @@ namespace MelmeLix
                 stream.Write(data, 0, data.Length);
                 stream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -108,7 +114,6 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
-                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)
@@ -139,6 +144,11 @@ namespace MelmeLix
             {
                 return false;
             }
+            finally
+            {
+                if (response != null)
+                    response.Close();
+            }
         }
 
         /// <summary>
@@ -147,6 +157,7 @@ namespace MelmeLix
         /// </summary>
         public bool getPatrolSnapshot(string idvigilance, PatrolRid rid)
         {
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_serverUrl + "patrol_snapshot");
@@ -160,7 +171,7 @@ namespace MelmeLix
                 stream.Write(data, 0, data.Length);
                 stream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -169,7 +180,6 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
-                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)
@@ -190,6 +200,11 @@ namespace MelmeLix
             {
                 return false;
             }
+            finally
+            {
+                if (response != null)
+                    response.Close();
+            }
         }
 
         /// <summary>
@@ -198,6 +213,7 @@ namespace MelmeLix
         /// </summary>
         public bool getPatrolVideo(string idvigilance, PatrolRid rid)
         {
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_serverUrl + "patrol_video");
@@ -211,7 +227,7 @@ namespace MelmeLix
                 stream.Write(data, 0, data.Length);
                 stream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -220,7 +236,6 @@ namespace MelmeLix
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
                 xDoc.LoadXml(sr.ReadToEnd());
-                response.Close();
 
                 XmlNode root = xDoc.SelectSingleNode("DRAMEVAN");
                 if (root == null)
@@ -243,6 +258,11 @@ namespace MelmeLix
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
         }
 

@@ -102,7 +102,9 @@ namespace MelmeLix
         protected override void OnStop()
         {
             m_timer.Stop();
+            m_mux.WaitOne();
             m_rids.Clear();
+            m_mux.ReleaseMutex();
             eventLog1.WriteEntry("Stopped");
         }
 
@@ -175,65 +177,71 @@ namespace MelmeLix
         {
             m_downloadActive = true;
             m_mux.WaitOne();
-            List<PatrolRid> toBeRemoved = new List<PatrolRid>();
-            foreach(PatrolRid rid in m_rids)
+            try
             {
-                // The snapshot is fetched only once. When it is saved, it also adds the rid's
-                // entry to the manifest.
-                if (!rid.HasSnapshot)
+                List<PatrolRid> toBeRemoved = new List<PatrolRid>();
+                foreach(PatrolRid rid in m_rids)
                 {
-                    eventLog1.WriteEntry("Registered. Downloading snapshot for rid=" + rid.IdTvccRid.ToString());
-                    if (m_api.getPatrolSnapshot(m_idVigilance,rid))
+                    // The snapshot is fetched only once. When it is saved, it also adds the rid's
+                    // entry to the manifest.
+                    if (!rid.HasSnapshot)
                     {
-                        if (rid.HasSnapshot)
+                        eventLog1.WriteEntry("Registered. Downloading snapshot for rid=" + rid.IdTvccRid.ToString());
+                        if (m_api.getPatrolSnapshot(m_idVigilance,rid))
                         {
-                            string filename = rid.WriteSnapshotToFileSystem();
-                            eventLog1.WriteEntry("Registered. Saved snapshot for rid=" + rid.IdTvccRid.ToString() + " to " + filename);
-                            addRidToXmlManifest(rid);
+                            if (rid.HasSnapshot)
+                            {
+                                string filename = rid.WriteSnapshotToFileSystem();
+                                eventLog1.WriteEntry("Registered. Saved snapshot for rid=" + rid.IdTvccRid.ToString() + " to " + filename);
+                                addRidToXmlManifest(rid);
+                            }
+                        }
+                        else 
+                        {
+                            eventLog1.WriteEntry("Registered. Error downloading snapshot for rid=" + rid.IdTvccRid.ToString());
                         }
                     }
-                    else 
+
+                    // As written, this is true whenever the video is still missing, even if a preview
+                    // is already held.
+                    if ((rid.Type == 0 && !rid.HasPreview && !rid.HasVideo)||
+                        (!rid.HasVideo))
                     {
-                        eventLog1.WriteEntry("Registered. Error downloading snapshot for rid=" + rid.IdTvccRid.ToString());
+                        eventLog1.WriteEntry("Registered. Downloading video/preview for rid=" + rid.IdTvccRid.ToString());
+                        if (m_api.getPatrolVideo(m_idVigilance,rid))
+                        {
+                            if (rid.HasPreview)
+                            {
+                                string fn = rid.WritePreviewToFileSystem();
+                                eventLog1.WriteEntry("Registered. Saved preview for rid=" + rid.IdTvccRid.ToString() + " to " + fn);
+                            }
+                            if (rid.HasVideo)
+                            {
+                                string fn = rid.WriteVideoToFileSystem();
+                                eventLog1.WriteEntry("Registered. Saved video for rid=" + rid.IdTvccRid.ToString() + " to " + fn);
+                            }
+                        }
+                        else 
+                        {
+                            eventLog1.WriteEntry("Registered. Error downloading video/preview for rid=" + rid.IdTvccRid.ToString());
+                        }
                     }
+
+                    if (rid.HasSnapshot & rid.HasVideo)
+                        toBeRemoved.Add(rid);
                 }
 
-                // As written, this is true whenever the video is still missing, even if a preview
-                // is already held.
-                if ((rid.Type == 0 && !rid.HasPreview && !rid.HasVideo)||
-                    (!rid.HasVideo))
-                {
-                    eventLog1.WriteEntry("Registered. Downloading video/preview for rid=" + rid.IdTvccRid.ToString());
-                    if (m_api.getPatrolVideo(m_idVigilance,rid))
-                    {
-                        if (rid.HasPreview)
-                        {
-                            string fn = rid.WritePreviewToFileSystem();
-                            eventLog1.WriteEntry("Registered. Saved preview for rid=" + rid.IdTvccRid.ToString() + " to " + fn);
-                        }
-                        if (rid.HasVideo)
-                        {
-                            string fn = rid.WriteVideoToFileSystem();
-                            eventLog1.WriteEntry("Registered. Saved video for rid=" + rid.IdTvccRid.ToString() + " to " + fn);
-                        }
-                    }
-                    else 
-                    {
-                        eventLog1.WriteEntry("Registered. Error downloading video/preview for rid=" + rid.IdTvccRid.ToString());
-                    }
-                }
-
-                if (rid.HasSnapshot & rid.HasVideo)
-                    toBeRemoved.Add(rid);
+                // Removal happens after the loop because changing m_rids while enumerating it would
+                // throw.
+                foreach (PatrolRid rid in toBeRemoved)
+                    m_rids.Remove(rid);
+                toBeRemoved.Clear();
             }
-
-            // Removal happens after the loop because changing m_rids while enumerating it would
-            // throw.
-            foreach (PatrolRid rid in toBeRemoved)
-                m_rids.Remove(rid);
-            m_mux.ReleaseMutex();
-            toBeRemoved.Clear();
-            m_downloadActive = false;
+            finally
+            {
+                m_mux.ReleaseMutex();
+                m_downloadActive = false;
+            }
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ namespace MelmeLix
             {
                 // The name is the time, customer and id. For example:
                 // 202001011230_C1_42_snapshot.jpg.
-                return m_timet.ToString("yyyyMMddhhmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_snapshot.jpg";
+                return m_timet.ToString("yyyyMMddHHmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_snapshot.jpg";
             }
         }
 
@@ -154,10 +154,11 @@ namespace MelmeLix
                 return "";
             if (!System.IO.File.Exists(filename))
             {
-                System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate);
-                f.Write(m_snapshotData, 0, m_snapshotData.Length);
-                f.Flush();
-                f.Close();
+                using (System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate))
+                {
+                    f.Write(m_snapshotData, 0, m_snapshotData.Length);
+                    f.Flush();
+                }
             }
 
             return filename;
@@ -167,7 +168,7 @@ namespace MelmeLix
         {
             get
             {
-                return m_timet.ToString("yyyyMMddhhmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_preview.mp4";
+                return m_timet.ToString("yyyyMMddHHmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_preview.mp4";
             }
         }
 
@@ -186,10 +187,11 @@ namespace MelmeLix
                 return "";
             if (!System.IO.File.Exists(filename))
             {
-                System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate);
-                f.Write(m_previewData, 0, m_previewData.Length);
-                f.Flush();
-                f.Close();
+                using (System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate))
+                {
+                    f.Write(m_previewData, 0, m_previewData.Length);
+                    f.Flush();
+                }
             }
 
             return filename;
@@ -220,7 +222,7 @@ namespace MelmeLix
         {
             get
             {
-                return m_timet.ToString("yyyyMMddhhmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_video.mp4";
+                return m_timet.ToString("yyyyMMddHHmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_video.mp4";
             }
         }
 
@@ -239,10 +241,11 @@ namespace MelmeLix
                 return "";
             if (!System.IO.File.Exists(filename))
             {
-                System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate);
-                f.Write(m_videoData, 0, m_videoData.Length);
-                f.Flush();
-                f.Close();
+                using (System.IO.FileStream f = new System.IO.FileStream(filename, System.IO.FileMode.OpenOrCreate))
+                {
+                    f.Write(m_videoData, 0, m_videoData.Length);
+                    f.Flush();
+                }
             }
 
             return filename;

@@ -52,6 +52,7 @@ namespace MelmeLix
                 if (m_manifestPath != "")
                     Program.ManifestDataPath = m_manifestPath;
             }
+            key.Close();
         }
 
         /// <summary>
@@ -72,6 +73,7 @@ namespace MelmeLix
                 if (key!=null)
                 {
                     key.SetValue("LastIdTvccRid", m_lastIdTvccRid, Microsoft.Win32.RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
         }
@@ -97,6 +99,7 @@ namespace MelmeLix
                 if (key != null)
                 {
                     key.SetValue("RepositoriesPath", m_repositoriesPath, Microsoft.Win32.RegistryValueKind.String);
+                    key.Close();
                 }
             }
         }
@@ -121,6 +124,7 @@ namespace MelmeLix
                 if (key != null)
                 {
                     key.SetValue("ManifestPath", m_manifestPath, Microsoft.Win32.RegistryValueKind.String);
+                    key.Close();
                 }
             }
         }

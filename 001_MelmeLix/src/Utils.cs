@@ -51,10 +51,12 @@ namespace MelmeLix
             foreach (ManagementObject managObj in managCollec)
             {
                 // Takes the first processor that reports a non-empty id.
-                serial = (managObj.Properties["ProcessorId"].Value.ToString());
+                serial = Convert.ToString(managObj.Properties["ProcessorId"].Value);
                 if (serial != "")
                     break;
             }
+            managCollec.Dispose();
+            managClass.Dispose();
             return serial;
         }
 
@@ -76,6 +78,7 @@ namespace MelmeLix
                             break;
                     }
                 }
+                searcher.Dispose();
             }
             return serial;
         }

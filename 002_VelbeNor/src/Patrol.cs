@@ -288,9 +288,8 @@ namespace VelbeNor
 
         public Image GetSnapshotImage()
         {
-            // The hh format is a 12-hour clock with no AM/PM, so the morning and afternoon events
-            // of the same hour, customer and id share a name.
-            string snapshotName = m_timet.ToString("yyyyMMddhhmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_snapshot.jpg";
+            // The same name as the service's snapshot file, so a snapshot that it saved is shown.
+            string snapshotName = m_timet.ToString("yyyyMMddHHmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString() + "_snapshot.jpg";
             string fileName = Program.AppDataPath + "\\" + snapshotName;
 
             try
@@ -396,7 +395,7 @@ namespace VelbeNor
             {
                 // The name must match the one WriteToFileSystem writes, and it depends on
                 // HasVideoData at the time of the call.
-                string fileName = m_timet.ToString("yyyyMMddhhmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString();
+                string fileName = m_timet.ToString("yyyyMMddHHmm") + "_" + IdCustomer + "_" + m_idtvccrid.ToString();
                 if (HasVideoData())
                     return fileName + ".mp4";
                 else

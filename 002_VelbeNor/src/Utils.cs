@@ -46,13 +46,15 @@ namespace VelbeNor
             foreach (ManagementObject strat in mcol)
             {
                 // Takes the first processor whose ProcessorId is not empty. A null ProcessorId
-                // throws.
-                strCPUId = strat.Properties["ProcessorId"].Value.ToString();
+                // counts as empty.
+                strCPUId = Convert.ToString(strat.Properties["ProcessorId"].Value);
                 if (strCPUId != "")
                 {
                     break;
                 }
             }
+            mcol.Dispose();
+            mangnmt.Dispose();
 
             return strCPUId;
         }
@@ -77,6 +79,7 @@ namespace VelbeNor
                         }
                     }
                 }
+                mos.Dispose();
             }
 
             return hdSerial;

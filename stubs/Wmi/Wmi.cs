@@ -74,6 +74,13 @@ namespace System.Management
         }
 
         /// <summary>
+        /// Holds nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
+        /// <summary>
         /// The instances of one WMI class, read from this machine. Other classes have none.
         /// </summary>
         internal static ManagementObjectCollection OfClass(string className)
@@ -148,6 +155,10 @@ namespace System.Management
         {
             return ManagementObjectCollection.OfClass(m_path);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObjectSearcher
@@ -167,6 +178,10 @@ namespace System.Management
             string[] words = m_query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             int from = Array.FindIndex(words, w => w.Equals("FROM", StringComparison.OrdinalIgnoreCase));
             return ManagementObjectCollection.OfClass(from >= 0 && from + 1 < words.Length ? words[from + 1] : "");
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
