@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using VelbeNor;
 using Xunit;
 
@@ -119,10 +121,28 @@ namespace Tests
         }
 
         [Fact]
-        public void StartsMinimizedWhenTheSettingSaysSo()
+        public void StartsMinimizedAndInTheStoredDataFolderWhenTheSettingsSaySo()
         {
             new Setting().StartMinimized = true;
             Gui.Run(gui => Assert.Equal(FormWindowState.Minimized, new frmMain().WindowState));
+
+            // Program.Main shows the form. With no update to offer, no message box opens while it
+            // loads, so the form is closed only once it has loaded.
+            new Setting().AppDataFolder = m_folder + "/chosen";
+            StandIn.Edit(data => data.Element("updates").RemoveNodes());
+            try
+            {
+                Gui.Run(gui =>
+                {
+                    gui.OnForm<frmMain>(form => form.Close());
+                    typeof(VelbeNor.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                });
+                Assert.Equal(m_folder + "/chosen", VelbeNor.Program.AppDataPath);
+            }
+            finally
+            {
+                Registry.CurrentUser.OpenSubKey("SOFTWARE\\VelbeNor", true).DeleteValue("AppDataFolder", false);
+            }
         }
 
         [Fact]
@@ -262,8 +282,11 @@ namespace Tests
             string script = Path.Combine(m_folder, "setup.sh");
             File.WriteAllText(script, "#!/bin/sh\ntouch " + m_folder + "/opened\n");
             System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            // The newest entry is offered, whatever the order.
             StandIn.Edit(data => data.Element("updates").Add(new System.Xml.Linq.XElement("update",
-                new System.Xml.Linq.XAttribute("version", "99.0.0.0"), new System.Xml.Linq.XAttribute("path", script))));
+                new System.Xml.Linq.XAttribute("version", "99.0.0.0"), new System.Xml.Linq.XAttribute("path", script)),
+                new System.Xml.Linq.XElement("update",
+                new System.Xml.Linq.XAttribute("version", "50.0.0.0"), new System.Xml.Linq.XAttribute("path", "/nonexistent"))));
             Gui.Run(gui =>
             {
                 gui.Answer = DialogResult.Yes;
@@ -291,6 +314,17 @@ namespace Tests
             Setting reread = new Setting();
             Assert.Equal(7, reread.DayLimit);
             Assert.True(reread.EnableBlink);
+
+            // A value that the key lacks reads as a new key's default.
+            RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\VelbeNor", true);
+            key.DeleteValue("EnablePlaySound", false);
+            key.DeleteValue("PopupLimit", false);
+            key.DeleteValue("PopupTimeLimit", false);
+            key.Close();
+            reread = new Setting();
+            Assert.True(reread.EnablePlaySound);
+            Assert.Equal(10, reread.PopupLimit);
+            Assert.Equal(5, reread.PopupTimeLimit);
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace VelbeNor
         /// </summary>
         public bool checkin(string machinekey, ref string idvigilance, ref string name)
         {
+            HttpWebResponse httpresponse = null;
             try
             {
                 // AVS Operation
@@ -60,7 +61,7 @@ namespace VelbeNor
                 stream.Write(tempBytes, 0, tempBytes.Length);
                 stream.Close();
 
-                HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
+                httpresponse = (HttpWebResponse)httprequest.GetResponse();
                 System.IO.StreamReader reader = new System.IO.StreamReader(httpresponse.GetResponseStream());
 
                 // GetResponse already throws WebException for 4xx and 5xx replies, so this test
@@ -76,7 +77,6 @@ namespace VelbeNor
                 // the reply.
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
-                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -111,6 +111,13 @@ namespace VelbeNor
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (httpresponse != null)
+                {
+                    httpresponse.Close();
+                }
             }
         }
 
@@ -399,6 +406,7 @@ namespace VelbeNor
         /// </summary>
         public bool getPatrolUpdate(string idvigilance, List<PatrolRid> list)
         {
+            HttpWebResponse httpresponse = null;
             try
             {
                 // AVS Operation
@@ -413,7 +421,7 @@ namespace VelbeNor
                 stream.Write(tempBytes, 0, tempBytes.Length);
                 stream.Close();
 
-                HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
+                httpresponse = (HttpWebResponse)httprequest.GetResponse();
                 System.IO.StreamReader reader = new System.IO.StreamReader(httpresponse.GetResponseStream());
 
                 if (httpresponse.StatusCode != HttpStatusCode.OK)
@@ -425,7 +433,6 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
-                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -468,6 +475,13 @@ namespace VelbeNor
             {
                 return false;
             }
+            finally
+            {
+                if (httpresponse != null)
+                {
+                    httpresponse.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -476,6 +490,7 @@ namespace VelbeNor
         /// </summary>
         public bool getPatrolObjectName(int idequflags, int type, int objid, ref string name)
         {
+            HttpWebResponse httpresponse = null;
             try
             {
                 // AVS Operation
@@ -490,7 +505,7 @@ namespace VelbeNor
                 stream.Write(tempBytes, 0, tempBytes.Length);
                 stream.Close();
 
-                HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
+                httpresponse = (HttpWebResponse)httprequest.GetResponse();
                 System.IO.StreamReader reader = new System.IO.StreamReader(httpresponse.GetResponseStream());
 
                 if (httpresponse.StatusCode != HttpStatusCode.OK)
@@ -502,7 +517,6 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
-                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -531,6 +545,13 @@ namespace VelbeNor
             {
                 return false;
             }
+            finally
+            {
+                if (httpresponse != null)
+                {
+                    httpresponse.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -539,6 +560,7 @@ namespace VelbeNor
         /// </summary>
         public bool setPatrolFilter(string idvigilance, string idcustomer, int enabled)
         {
+            HttpWebResponse httpresponse = null;
             try
             {
                 // AVS Operation
@@ -553,7 +575,7 @@ namespace VelbeNor
                 stream.Write(tempBytes, 0, tempBytes.Length);
                 stream.Close();
 
-                HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
+                httpresponse = (HttpWebResponse)httprequest.GetResponse();
                 System.IO.StreamReader reader = new System.IO.StreamReader(httpresponse.GetResponseStream());
 
                 if (httpresponse.StatusCode != HttpStatusCode.OK)
@@ -565,7 +587,6 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
-                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -590,6 +611,13 @@ namespace VelbeNor
             {
                 return false;
             }
+            finally
+            {
+                if (httpresponse != null)
+                {
+                    httpresponse.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -599,6 +627,7 @@ namespace VelbeNor
         /// </summary>
         public bool checkUpdate(ref string version, ref string path)
         {
+            HttpWebResponse httpresponse = null;
             try
             {
                 // AVS Operation
@@ -613,7 +642,7 @@ namespace VelbeNor
                 stream.Write(tempBytes, 0, tempBytes.Length);
                 stream.Close();
 
-                HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
+                httpresponse = (HttpWebResponse)httprequest.GetResponse();
                 System.IO.StreamReader reader = new System.IO.StreamReader(httpresponse.GetResponseStream());
 
                 if (httpresponse.StatusCode != HttpStatusCode.OK)
@@ -625,7 +654,6 @@ namespace VelbeNor
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
-                httpresponse.Close();
 
                 XmlNode nodeAVS = doc.SelectSingleNode("AVS");
                 if (nodeAVS == null)
@@ -650,13 +678,13 @@ namespace VelbeNor
 
                 foreach(XmlNode node in nodeData.SelectNodes("UPDATE"))
                 {
-                    // Each entry is compared with the running version, not with the one already
-                    // picked, so the last newer entry in document order wins. Running 1.0 with
-                    // entries 1.2 then 1.1 ends as 1.1.
+                    // Each entry is compared with the newest version so far, so the newest entry
+                    // wins whatever the order. Running 1.0 with entries 1.2 then 1.1 ends as 1.2.
                     if (Version.Parse(node.Attributes["version"].Value) > appversion)
                     {
                         version = node.Attributes["version"].Value;
                         path = node.Attributes["path"].Value;
+                        appversion = Version.Parse(version);
                     }
                 }                
 
@@ -665,6 +693,13 @@ namespace VelbeNor
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (httpresponse != null)
+                {
+                    httpresponse.Close();
+                }
             }
         }
     }

@@ -22,9 +22,9 @@ namespace VelbeNor
             if (!Directory.Exists(m_appDataPath))
                 Directory.CreateDirectory(m_appDataPath);
 
-            // A stored AppDataFolder does not update AppDataPath here. Only the AppDataFolder
-            // setter changes it.
+            // A stored AppDataFolder replaces the default folder.
             Setting settings = new Setting();
+            m_appDataPath = settings.AppDataFolder;
 
             if (settings != null)
             {

@@ -59,6 +59,7 @@ namespace VelbeNor
                     key.SetValue("AppDataFolder", m_appDataFolder, RegistryValueKind.String);
                     key.SetValue("DayLimit", m_dayLimit, RegistryValueKind.DWord);
                     key.SetValue("Locale", m_locale, RegistryValueKind.DWord);
+                    key.Close();
                 }
                 catch (Exception ex)
                 {
@@ -77,12 +78,10 @@ namespace VelbeNor
                     m_enablePopup = int.Parse(key.GetValue("EnablePopup", "1").ToString()) == 1;
                     m_enablePopupLimit = int.Parse(key.GetValue("EnablePopupLimit", "1").ToString()) == 1;
                     m_enablePopupTimeLimit = int.Parse(key.GetValue("EnablePopupTimeLimit", "0").ToString()) == 1;
-                    // The fallbacks used when a value is missing differ from the constructor
-                    // defaults. For example, EnablePlaySound falls back to off and PopupLimit to
-                    // 1, against on and 10 for a new key.
-                    m_enablePlaySound = int.Parse(key.GetValue("EnablePlaySound", "0").ToString()) == 1;
-                    m_popupLimit = int.Parse(key.GetValue("PopupLimit", "1").ToString());
-                    m_popupTimeLimit = int.Parse(key.GetValue("PopupTimeLimit", "1").ToString());
+                    // A missing value falls back to the same default as a new key.
+                    m_enablePlaySound = int.Parse(key.GetValue("EnablePlaySound", "1").ToString()) == 1;
+                    m_popupLimit = int.Parse(key.GetValue("PopupLimit", "10").ToString());
+                    m_popupTimeLimit = int.Parse(key.GetValue("PopupTimeLimit", "5").ToString());
                     m_appDataFolder = key.GetValue("AppDataFolder", Program.AppDataPath).ToString();
                     m_dayLimit = int.Parse(key.GetValue("DayLimit", "0").ToString());
                     m_locale = int.Parse(key.GetValue("Locale", "0").ToString());
@@ -93,6 +92,7 @@ namespace VelbeNor
                     // the stored value, and later ones keep the defaults.
                     System.Windows.Forms.MessageBox.Show("Error on reading registry keys: " + ex.ToString());
                 }
+                key.Close();
             }
         }
 
@@ -109,6 +109,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("StartMinimized", m_startMinimized, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -128,6 +129,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("EnableBlink", m_enableBlink, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -147,6 +149,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("EnablePopup", m_enablePopup, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -166,6 +169,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("EnablePopupLimit", m_enablePopupLimit, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -185,6 +189,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("EnablePopupTimeLimit", m_enablePopupTimeLimit, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -204,6 +209,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("EnablePlaySound", m_enablePlaySound, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -223,6 +229,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("PopupLimit", m_popupLimit, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -242,6 +249,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("PopupTimeLimit", m_popupTimeLimit, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -266,6 +274,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("AppDataFolder", m_appDataFolder, RegistryValueKind.String);
+                    key.Close();
                 }
             }
             get
@@ -285,6 +294,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("DayLimit", m_dayLimit, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get
@@ -304,6 +314,7 @@ namespace VelbeNor
                 if (key != null)
                 {
                     key.SetValue("Locale", m_locale, RegistryValueKind.DWord);
+                    key.Close();
                 }
             }
             get

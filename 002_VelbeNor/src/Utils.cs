@@ -164,8 +164,8 @@ namespace VelbeNor
             }
             else if (snapshotImage == null)
             {
-                // No snapshot locally, so it is fetched and then the list is updated from a worker
-                // thread.
+                // No snapshot locally, so it is fetched on a worker thread, and the image is added
+                // to the list on the form thread.
                 Task taskSnapshotImage = new Task(() =>
                    {
                        if (api.getPatrolSnapshot(idvigilance, customer, rid))
@@ -173,10 +173,10 @@ namespace VelbeNor
                            Image image = rid.GetSnapshotImage();
                            if (image != null)
                            {
-                               imageList.Images.Add(image);
-                               rid.ImageIndex = imageList.Images.Count - 1;
                                frm.Invoke((MethodInvoker)(() =>
                                {
+                                   imageList.Images.Add(image);
+                                   rid.ImageIndex = imageList.Images.Count - 1;
                                    try
                                    {
                                        listItem.ImageIndex = rid.ImageIndex;

@@ -74,10 +74,15 @@ namespace VelbeNor
                 }
             }
 
-            // Enabled follows the checkbox only when the server accepts the change.
+            // Enabled follows the checkbox only when the server accepts the change; otherwise the
+            // checkbox goes back to Enabled.
             if (m_api.setPatrolFilter(m_idvigilance, customer.IdCustomer, e.Item.Checked ? 1 : 0))
             {
                 customer.Enabled = e.Item.Checked;
+            }
+            else
+            {
+                e.Item.Checked = customer.Enabled;
             }
         }
 
