@@ -45,9 +45,9 @@ namespace VelbeNor
                     string userName = Environment.UserName;
                     string userFull = userDom + "\\" + userName;
 
-                    RegistrySecurity rockon = new RegistrySecurity();
-                    rockon.AddAccessRule(new RegistryAccessRule(userFull, RegistryRights.FullControl, AccessControlType.Allow));
-                    key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\VelbeNor", RegistryKeyPermissionCheck.Default, rockon);
+                    RegistrySecurity security = new RegistrySecurity();
+                    security.AddAccessRule(new RegistryAccessRule(userFull, RegistryRights.FullControl, AccessControlType.Allow));
+                    key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\VelbeNor", RegistryKeyPermissionCheck.Default, security);
                     key.SetValue("StartMinimized", m_startMinimized, RegistryValueKind.DWord);
                     key.SetValue("EnableBlink", m_enableBlink, RegistryValueKind.DWord);
                     key.SetValue("EnablePopup", m_enablePopup, RegistryValueKind.DWord);

@@ -40,21 +40,21 @@ namespace VelbeNor
         {
             string strCPUId = "";
 
-            ManagementClass mangnmt = new ManagementClass("Win32_Processor");
-            ManagementObjectCollection mcol = mangnmt.GetInstances();
+            ManagementClass managClass = new ManagementClass("Win32_Processor");
+            ManagementObjectCollection managCollec = managClass.GetInstances();
 
-            foreach (ManagementObject strat in mcol)
+            foreach (ManagementObject managObj in managCollec)
             {
                 // Takes the first processor whose ProcessorId is not empty. A null ProcessorId
                 // counts as empty.
-                strCPUId = Convert.ToString(strat.Properties["ProcessorId"].Value);
+                strCPUId = Convert.ToString(managObj.Properties["ProcessorId"].Value);
                 if (strCPUId != "")
                 {
                     break;
                 }
             }
-            mcol.Dispose();
-            mangnmt.Dispose();
+            managCollec.Dispose();
+            managClass.Dispose();
 
             return strCPUId;
         }
