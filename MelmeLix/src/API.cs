@@ -190,10 +190,10 @@ namespace MelmeLix
                 if (int.Parse(nd.Attributes["status"].Value) == 0)
                     return false;
 
-                XmlNode pkt = nd.SelectSingleNode("SNAPSHOT_DATA");
+                XmlNode snapshot = nd.SelectSingleNode("SNAPSHOT_DATA");
                 // Data that is not valid base64 throws here and the call returns false.
-                if (pkt != null)
-                    rid.SetSnapshotData(pkt.InnerText);
+                if (snapshot != null)
+                    rid.SetSnapshotData(snapshot.InnerText);
                 return true;
             }
             catch (Exception)

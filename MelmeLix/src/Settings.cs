@@ -24,13 +24,10 @@ namespace MelmeLix
             m_repositoriesPath = Program.AppDataPath;
             m_manifestPath = Program.ManifestDataPath;
             Microsoft.Win32.RegistryKey key;
-            string si;
 
             key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\MelmeLix", true);
             if (key==null)
             {
-                si = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
-                
                 key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\MelmeLix",
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 key.SetValue("LastIdTvccRid", m_lastIdTvccRid, Microsoft.Win32.RegistryValueKind.DWord);
