@@ -23,7 +23,7 @@ namespace VelbeNor
 
             string myKey = cpuId + hddId;
 
-            // The key is the MD5 of the processor id followed by the disk serial, as 40 hex
+            // The key is the MD5 of the processor id followed by the disk serial, as 32 hex
             // characters cut to the first 20. If either id is empty, the key depends on the other
             // alone.
             byte[] hash = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(myKey));
@@ -124,7 +124,7 @@ namespace VelbeNor
                     string name = "";
 
                     if (!api.getPatrolObjectName(rid.IdEquflags, rid.Type, rid.ObjId, ref name))
-                    { name = "n.d."; };
+                    { name = "n.d."; }
 
                     rid.ObjectName = name;
 
